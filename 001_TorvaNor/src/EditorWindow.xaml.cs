@@ -8,7 +8,6 @@
  */
 using ICSharpCode.AvalonEdit.CodeCompletion;
 using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;

@@ -6,9 +6,6 @@ using System.IO.Compression;
 using System.Windows;
 using FluentFTP;
 using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
-using ICSharpCode.AvalonEdit.Rendering;
-using ICSharpCode.AvalonEdit.Search;
 using ICSharpCode.AvalonEdit.Editing;
 
 namespace TorvaNor;

@@ -11,6 +11,10 @@ internal static class RconClient
     {
         using var udp = new UdpClient();
         udp.Client.ReceiveTimeout = 5000;
+        // ReceiveAsync ignores ReceiveTimeout, so the same time is given to it as a cancellation.
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+        timeout.CancelAfter(udp.Client.ReceiveTimeout);
+        token = timeout.Token;
         var endpoint = new IPEndPoint((await Dns.GetHostAddressesAsync(host, token))[0], port);
         udp.Connect(endpoint);
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.RegularExpressions;
 using FluentFTP;
 
@@ -33,7 +34,7 @@ public static class ServerDetectionService
         var reapi = await File(amxxBase + "/modules/reapi_amxx.dll") || await File(amxxBase + "/modules/reapi_amxx_i386.so");
         var reapiBinary = await File(amxxBase + "/modules/reapi_amxx.dll") ? amxxBase + "/modules/reapi_amxx.dll" : amxxBase + "/modules/reapi_amxx_i386.so";
         var amxxBinary = await File(amxxBase + "/dlls/amxmodx_mm.dll") ? amxxBase + "/dlls/amxmodx_mm.dll" : amxxBase + "/dlls/amxmodx_mm_i386.so";
-        var engineBinary = await File("") ? "swds.dll" : await File("engine_i486.so") ? "engine_i486.so" : "";
+        var engineBinary = await File("swds.dll") ? "swds.dll" : await File("engine_i486.so") ? "engine_i486.so" : "";
         var gameBinary = await File("cstrike/dlls/mp.dll") ? "cstrike/dlls/mp.dll" : await File("cstrike/dlls/cs.so") ? "cstrike/dlls/cs.so" : "";
         var hldsVersion = await ReadSettingAsync(client, RemotePath("cstrike/steam.inf"), "PatchVersion");
 

@@ -22,6 +22,10 @@ internal static class GoldSrcQueryClient
     {
         using var udp = new UdpClient();
         udp.Client.ReceiveTimeout = 4000;
+        // ReceiveAsync ignores ReceiveTimeout, so the same time is given to it as a cancellation.
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+        timeout.CancelAfter(udp.Client.ReceiveTimeout);
+        token = timeout.Token;
 
         var ips = await Dns.GetHostAddressesAsync(host, token);
         udp.Connect(new IPEndPoint(ips[0], port));

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TorvaNor;
+
+public partial class App : Application
+{
+}
