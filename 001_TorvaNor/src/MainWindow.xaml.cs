@@ -84,13 +84,14 @@ public partial class MainWindow : Window
         StatusText.Text = "Deconectat";
     }
 
-    private void ProfileBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private async void ProfileBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
         if (ProfileBox.SelectedItem is not ConnectionProfile profile) return;
         HostBox.Text = profile.Host; PortBox.Text = profile.Port.ToString(); UserBox.Text = profile.Username;
         PasswordBox.Password = profile.Password; SecurityBox.SelectedIndex = profile.Security;
         remotePath = RemotePathBox.Text = profile.RemotePath;
         if (Directory.Exists(profile.LocalPath)) LoadLocal(profile.LocalPath);
+        await LoadRemoteAsync(profile.RemotePath);
     }
 
     private void SaveProfile_Click(object sender, RoutedEventArgs e)

@@ -22,6 +22,8 @@ public sealed class TextArea
     }
 
     internal TextBox Box { get; }
+    /// <summary>The completion window now open over this area, if any.</summary>
+    internal CodeCompletion.CompletionWindow? Completion { get; set; }
     public TextDocument Document { get; }
     public Caret Caret { get; }
 

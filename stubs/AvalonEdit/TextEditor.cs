@@ -29,7 +29,7 @@ public class TextEditor : ContentControl
     {
         TextArea = new TextArea(box, Document);
         Content = box;
-        IsTabStop = false;
+        Focusable = true; IsTabStop = false;
         GotKeyboardFocus += (_, e) => { if (e.NewFocus == this) box.Focus(); };
         box.TextChanged += (_, e) =>
         {
