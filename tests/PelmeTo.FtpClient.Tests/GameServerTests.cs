@@ -52,4 +52,29 @@ public class GameServerTests
         var rcon = Assert.ThrowsAnyAsync<OperationCanceledException>(() => RconClient.ExecuteAsync("127.0.0.1", port, "secret", "status").WaitAsync(TimeSpan.FromSeconds(15)));
         await Task.WhenAll(query, rcon);
     }
+
+    [Fact]
+    public async Task OldInfoLayoutIsReadAndOddRepliesAreRefused()
+    {
+        // Answers the info query in the older 0x6D layout and everything else with a reply that
+        // is neither a player challenge nor an RCON challenge.
+        using var fake = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = ((IPEndPoint)fake.Client.LocalEndPoint!).Port;
+        byte[] oldInfo = [255, 255, 255, 255, 0x6D, .. "127.0.0.1:27015\0Old Server\0de_nuke\0cstrike\0Counter-Strike\0"u8, 3, 20];
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var request = await fake.ReceiveAsync();
+                byte[] reply = request.Buffer[4] == (byte)'T' ? oldInfo : [255, 255, 255, 255, (byte)'X'];
+                await fake.SendAsync(reply, reply.Length, request.RemoteEndPoint);
+            }
+        });
+
+        var (info, players) = await GoldSrcQueryClient.QueryAsync("127.0.0.1", port);
+        Assert.Equal(("Old Server", "de_nuke", 3, 20), (info.Name, info.Map, info.Players, info.MaxPlayers));
+        Assert.Empty(players);
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => RconClient.ExecuteAsync("127.0.0.1", port, "secret", "status"));
+        Assert.Equal("Serverul nu a returnat challenge-ul RCON.", error.Message);
+    }
 }
