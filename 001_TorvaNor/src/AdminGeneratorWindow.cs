@@ -39,10 +39,7 @@ internal sealed class AdminGeneratorWindow : Window
         var kind = Field("Tip identitate:", new ComboBox { ItemsSource = new[] { "SteamID", "IP", "Nick" }, SelectedIndex = 0 });
         var identity = Field("SteamID / IP / Nick:", new TextBox());
         var password = Field("Parolă (opțional):", new TextBox());
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 22, 0, 0) };
-        var cancel = new Button { Content = "ANULEAZĂ", IsCancel = true, MinWidth = 96, Padding = new Thickness(15, 9, 15, 9), Foreground = Brushes.White, Background = new SolidColorBrush(Color.FromRgb(29, 37, 42)) };
-        var ok = new Button { Content = "GENEREAZĂ", IsDefault = true, MinWidth = 96, Padding = new Thickness(15, 9, 15, 9), Margin = new Thickness(8, 0, 0, 0), Foreground = Brushes.White, Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E31E2D")) };
-        ok.Click += (_, _) =>
+        root.Children.Add(PromptDialog.Buttons("GENEREAZĂ", (_, _) =>
         {
             // Quotes would end the users.ini field early, so they are dropped.
             var id = identity.Text.Trim().Replace("\"", "");
@@ -55,9 +52,7 @@ internal sealed class AdminGeneratorWindow : Window
             var accountFlags = (kind.SelectedIndex switch { 0 => "c", 1 => "d", _ => "" }) + (secret.Length == 0 ? "e" : "a");
             GeneratedLine = $"\"{id}\" \"{secret}\" \"{chosen.Flags}\" \"{accountFlags}\"";
             DialogResult = true;
-        };
-        buttons.Children.Add(cancel); buttons.Children.Add(ok);
-        root.Children.Add(buttons);
+        }));
         Content = root;
     }
 }
