@@ -2,7 +2,8 @@
  * Keeps downloaded copies of remote files in a per-user folder, indexed by one JSON list.
  * CreateAsync saves a copy under a fresh id and prepends its entry, so the list stays newest
  * first. RestoreAsync uploads a copy back over its original path, and Delete drops the file and
- * its entry. Every index change rereads the whole index through List before rewriting it.
+ * its entry. Every index change rereads the whole index through List before rewriting it, and an
+ * index that cannot be read then stops the change rather than being rewritten.
  */
 using System.IO;
 using System.Text.Json;
@@ -23,16 +24,16 @@ internal static class BackupService
     private static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelmeTo", "FtpClient", "Backups");
     private static readonly string IndexPath = Path.Combine(Root, "index.json");
 
-    public static IReadOnlyList<BackupEntry> List()
+    public static IReadOnlyList<BackupEntry> List(bool throwIfUnreadable = false)
     {
         try
         {
             return !File.Exists(IndexPath) ? new List<BackupEntry>() : JsonSerializer.Deserialize<List<BackupEntry>>(File.ReadAllText(IndexPath)) ?? new List<BackupEntry>();
         }
-        catch
+        catch when (!throwIfUnreadable)
         {
-            // An unreadable or malformed index counts as empty, so the next CreateAsync or Delete
-            // rewrites it with only the new state.
+            // An unreadable or malformed index shows as empty; CreateAsync and Delete pass true, so
+            // they never rewrite it with only the new state.
             return Array.Empty<BackupEntry>();
         }
     }
@@ -53,7 +54,7 @@ internal static class BackupService
                 return null;
             var entry = new BackupEntry(id, remotePath, Path.GetFileName(remotePath),
                 new FileInfo(data).Length, DateTime.Now, data);
-            var all = List().ToList();
+            var all = List(true).ToList();
             all.Insert(0, entry);
             File.WriteAllText(IndexPath,
                 JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
@@ -72,17 +73,22 @@ internal static class BackupService
     public static async Task RestoreAsync(AsyncFtpClient client, BackupEntry entry) =>
         await client.UploadFile(entry.DataPath, entry.RemotePath, FtpRemoteExists.Overwrite, true);
 
-    public static void Delete(BackupEntry entry)
+    /// <summary>
+    /// False when the copy cannot be deleted or the index cannot be read or rewritten.
+    /// </summary>
+    public static bool Delete(BackupEntry entry)
     {
         try
         {
             if (File.Exists(entry.DataPath))
                 File.Delete(entry.DataPath);
             File.WriteAllText(IndexPath,
-                JsonSerializer.Serialize(List().Where(x => x.Id != entry.Id)));
+                JsonSerializer.Serialize(List(true).Where(x => x.Id != entry.Id)));
         }
         catch
         {
+            return false;
         }
+        return true;
     }
 }

@@ -100,9 +100,9 @@ public partial class EditorWindow
         // Each rule gets a compiled, multiline regex, case-insensitive when asked, and a
         // foreground parsed from the hex color text.
         void add(string regex,string color,bool ignore=false)=>d.MainRuleSet.Rules.Add(new HighlightingRule{Regex=new Regex(regex,RegexOptions.Compiled|RegexOptions.Multiline|(ignore?RegexOptions.IgnoreCase:RegexOptions.None)),Color=new HighlightingColor{Foreground=new SimpleHighlightingBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color))}});
-        // Rules apply in the order added; the comment rule also treats a semicolon as starting a
-        // comment to end of line.
-        add(@"//.*$|;.*$","#6688A3",true);add("\"(?:\\\\.|[^\"\\\\])*\"","#E6C56A");add(@"\b\d+(?:\.\d+)?\b","#C792EA");add("#[a-zA-Z_]+","#E06C75");
+        // Rules apply in the order added; the comment rule also treats a semicolon that starts a
+        // line as starting a comment to end of line.
+        add(@"//.*$|^\s*;.*$","#6688A3",true);add("\"(?:\\\\.|[^\"\\\\])*\"","#E6C56A");add(@"\b\d+(?:\.\d+)?\b","#C792EA");add("#[a-zA-Z_]+","#E06C75");
         add(@"\b(public|stock|native|forward|new|const|static|enum|return|if|else|for|while|switch|case|break|continue|sizeof|defined|true|false)\b","#5CCFE6",true);
         add(@"\b(plugin_init|plugin_precache|plugin_cfg|client_connect|client_putinserver|client_disconnected|register_plugin|register_clcmd|register_concmd|register_event|register_logevent|set_task|remove_task|is_user_alive|is_user_connected|get_user_name|client_print|client_print_color|server_cmd|set_pcvar_num|get_pcvar_num|format|formatex|copy|equal|contain|random_num|read_data|read_argv)\b","#82D173");
         add(@"\b(PLUGIN_HANDLED|PLUGIN_CONTINUE|HAM_IGNORED|HAM_SUPERCEDE|CS_TEAM_T|CS_TEAM_CT|CS_TEAM_SPECTATOR|print_chat|print_center|print_console)\b","#FF9D67");
@@ -202,7 +202,7 @@ public partial class EditorWindow
     void Analyze()
     {
         // The block-comment flag carries over between lines; the string flag is reset on each
-        // line.
+        // line, and a "//" outside both ends the line's check.
         problems.Clear();var stack=new Stack<(char c,int line)>();bool comment=false;
         var lines=Editor.Text.Replace("\r\n","\n").Split('\n');
         for(int li=0;li<lines.Length;li++)
@@ -213,6 +213,7 @@ public partial class EditorWindow
                 if(!str&&i+1<l.Length&&l[i]=='/'&&l[i+1]=='*'){comment=true;i++;continue;}
                 if(comment&&i+1<l.Length&&l[i]=='*'&&l[i+1]=='/'){comment=false;i++;continue;}
                 if(comment)continue;
+                if(!str&&i+1<l.Length&&l[i]=='/'&&l[i+1]=='/')break;
                 // A quote toggles string state unless a backslash directly precedes it.
                 if(l[i]=='"'&&(i==0||l[i-1]!='\\'))str=!str;
                 if(str)continue;
@@ -264,9 +265,9 @@ public partial class EditorWindow
             // The compiler runs from its own folder; the output file lands in the temporary folder
             // and is deleted with it, so only the messages are kept.
             var info=new ProcessStartInfo(compilerPath!,$"\"{source}\" -o\"{output}\""){WorkingDirectory=Path.GetDirectoryName(compilerPath),UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true};
-            // Standard output is read to the end, then standard error, and both are combined for
-            // parsing.
-            using var p=Process.Start(info)!;string stdout=await p.StandardOutput.ReadToEndAsync();string stderr=await p.StandardError.ReadToEndAsync();string all=stdout+stderr;await p.WaitForExitAsync();
+            // Standard output and standard error are read at once, so a full pipe cannot stall the
+            // compiler, and both are combined for parsing.
+            using var p=Process.Start(info)!;var stdout=p.StandardOutput.ReadToEndAsync();var stderr=p.StandardError.ReadToEndAsync();string all=await stdout+await stderr;await p.WaitForExitAsync();
             foreach(string line in all.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries))
             {
                 var m=Regex.Match(line,@"\((\d+)\)\s*:\s*(error|warning|fatal error)\s*\d*\s*:\s*(.*)",RegexOptions.IgnoreCase);

@@ -9,13 +9,13 @@ internal static class RconClient
 {
     public static async Task<string> ExecuteAsync(string host, int port, string password, string command, CancellationToken token = default)
     {
-        using var udp = new UdpClient();
+        var endpoint = new IPEndPoint((await Dns.GetHostAddressesAsync(host, token))[0], port);
+        using var udp = new UdpClient(endpoint.AddressFamily);
         udp.Client.ReceiveTimeout = 5000;
         // ReceiveAsync ignores ReceiveTimeout, so the same time is given to it as a cancellation.
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeout.CancelAfter(udp.Client.ReceiveTimeout);
         token = timeout.Token;
-        var endpoint = new IPEndPoint((await Dns.GetHostAddressesAsync(host, token))[0], port);
         udp.Connect(endpoint);
 
         var challenge = new byte[] { 255, 255, 255, 255 }.Concat(Encoding.ASCII.GetBytes("challenge rcon\n")).ToArray();

@@ -26,7 +26,7 @@ public static class ServerDetectionService
         async Task<bool> File(string path) { try { return await client.FileExists(RemotePath(path)); } catch { return false; } }
         async Task<bool> Dir(string path) { try { return await client.DirectoryExists(RemotePath(path)); } catch { return false; } }
 
-        var hlds = await File("cstrike/liblist.gam") || await File("hlds.exe") || await File("");
+        var hlds = await File("cstrike/liblist.gam") || await File("hlds.exe") || await File("hlds_linux");
         var amxx = await Dir("cstrike/addons/amxmodx") || await Dir("addons/amxmodx");
         var amxxBase = await Dir("cstrike/addons/amxmodx") ? "cstrike/addons/amxmodx" : "addons/amxmodx";
         var metamod = await File("cstrike/addons/metamod/dlls/metamod.dll") || await File("cstrike/addons/metamod/dlls/metamod.so") || await File("addons/metamod/dlls/metamod.dll");

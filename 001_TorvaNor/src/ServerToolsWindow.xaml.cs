@@ -177,13 +177,17 @@ public partial class ServerToolsWindow : Window
         // Acts only on a selected backup row and only after the user answers Yes.
         if (!Connected() || BackupsGrid.SelectedItem is not BackupEntry entry) return;
         if (MessageBox.Show($"Restaurezi {entry.RemotePath}?", "Restore", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-        await BackupService.RestoreAsync(client!, entry);
-        MessageBox.Show("Backup restaurat.", "PelmeTo.Ro");
+        try
+        {
+            await BackupService.RestoreAsync(client!, entry);
+            MessageBox.Show("Backup restaurat.", "PelmeTo.Ro");
+        }
+        catch (Exception exception) { ToastService.Show(this, exception.Message, true); }
     }
 
     private void DeleteBackup_Click(object sender, RoutedEventArgs e)
     {
-        if (BackupsGrid.SelectedItem is BackupEntry entry) { BackupService.Delete(entry); RefreshBackups(); }
+        if (BackupsGrid.SelectedItem is BackupEntry entry) { if (!BackupService.Delete(entry)) ToastService.Show(this, "Backup-ul nu a putut fi șters.", true); RefreshBackups(); }
     }
 
     private async void LoadPlugins_Click(object sender, RoutedEventArgs e)
@@ -234,13 +238,13 @@ public partial class ServerToolsWindow : Window
     private async void TogglePlugin_Click(object sender, RoutedEventArgs e)
     {
         if (!Connected() || PluginsGrid.SelectedItem is not PluginRow selected) return;
-        await EnsureServerRootAsync();
-        var ini = Amxx("configs/plugins.ini");
-        // Backs up plugins.ini before any change so the Backups tab can restore it.
-        await BackupService.CreateAsync(client!, ini);
         var temp = Path.GetTempFileName();
         try
         {
+            await EnsureServerRootAsync();
+            var ini = Amxx("configs/plugins.ini");
+            // Backs up plugins.ini before any change so the Backups tab can restore it.
+            await BackupService.CreateAsync(client!, ini);
             await client!.DownloadFile(temp, ini, FtpLocalExists.Overwrite, FtpVerify.None);
             var lines = await File.ReadAllLinesAsync(temp);
             for (var index = 0; index < lines.Length; index++)
@@ -251,13 +255,15 @@ public partial class ServerToolsWindow : Window
             // Reloads so the grid shows the state now stored on the server.
             await LoadPluginsAsync();
         }
+        catch (Exception exception) { ToastService.Show(this, exception.Message, true); }
         finally { File.Delete(temp); }
     }
 
     private async void InstallSma_Click(object sender, RoutedEventArgs e)
     {
         if (!Connected()) return;
-        await EnsureServerRootAsync();
+        try { await EnsureServerRootAsync(); }
+        catch (Exception exception) { ToastService.Show(this, exception.Message, true); return; }
         var dialog = new OpenFileDialog { Filter = "Pawn source|*.sma" };
         if (dialog.ShowDialog() != true) return;
         // A unique work folder holds a copy of the source and the downloaded plugins.ini so
@@ -290,6 +296,7 @@ public partial class ServerToolsWindow : Window
             MessageBox.Show(pluginName + " a fost compilat, urcat și activat.", "PelmeTo.Ro");
             await LoadPluginsAsync();
         }
+        catch (Exception exception) { ToastService.Show(this, exception.Message, true); }
         finally { try { Directory.Delete(work, true); } catch { } }
     }
 
@@ -308,7 +315,11 @@ public partial class ServerToolsWindow : Window
         MessageBox.Show(missing.Count == 0 ? "Toate include-urile sunt disponibile." : "Lipsesc:\n" + string.Join("\n", missing), "Verify modules");
     }
 
-    private async void Compare_Click(object sender, RoutedEventArgs e) => await CompareAsync();
+    private async void Compare_Click(object sender, RoutedEventArgs e)
+    {
+        try { await CompareAsync(); }
+        catch (Exception exception) { ToastService.Show(this, exception.Message, true); }
+    }
 
     /// <summary>
     /// Compares only the top-level files of the local folder and of currentRemote, not of the
@@ -337,11 +348,15 @@ public partial class ServerToolsWindow : Window
         if (!Connected()) return;
         // Uploads every row with a local file that is not "Same size", i.e. "Local only" and
         // "Different"; "Remote only" rows are skipped because LocalPath is null.
-        foreach (var item in comparisons.Where(x => x.LocalPath != null && x.State != "Same size"))
-            await client!.UploadFile(item.LocalPath!, currentRemote.TrimEnd('/') + "/" + item.Name, FtpRemoteExists.Overwrite, true, FtpVerify.None);
-        // Re-runs the comparison so the grid reflects the files after syncing; without an earlier
-        // Compare the grid is empty and nothing is sent.
-        await CompareAsync();
+        try
+        {
+            foreach (var item in comparisons.Where(x => x.LocalPath != null && x.State != "Same size"))
+                await client!.UploadFile(item.LocalPath!, currentRemote.TrimEnd('/') + "/" + item.Name, FtpRemoteExists.Overwrite, true, FtpVerify.None);
+            // Re-runs the comparison so the grid reflects the files after syncing; without an earlier
+            // Compare the grid is empty and nothing is sent.
+            await CompareAsync();
+        }
+        catch (Exception exception) { ToastService.Show(this, exception.Message, true); }
     }
 
     private async void SyncDownload_Click(object sender, RoutedEventArgs e)
@@ -349,9 +364,13 @@ public partial class ServerToolsWindow : Window
         if (!Connected()) return;
         // Mirror of the upload: "Remote only" and "Different" rows are downloaded into the local
         // folder, overwriting local copies.
-        foreach (var item in comparisons.Where(x => x.RemotePath != null && x.State != "Same size"))
-            await client!.DownloadFile(Path.Combine(localPath, item.Name), item.RemotePath!, FtpLocalExists.Overwrite, FtpVerify.None);
-        await CompareAsync();
+        try
+        {
+            foreach (var item in comparisons.Where(x => x.RemotePath != null && x.State != "Same size"))
+                await client!.DownloadFile(Path.Combine(localPath, item.Name), item.RemotePath!, FtpLocalExists.Overwrite, FtpVerify.None);
+            await CompareAsync();
+        }
+        catch (Exception exception) { ToastService.Show(this, exception.Message, true); }
     }
 
     private async void LoadConfig_Click(object sender, RoutedEventArgs e)
@@ -360,10 +379,12 @@ public partial class ServerToolsWindow : Window
         var temp = Path.GetTempFileName();
         try
         {
-            // The resolved path is kept so the matching Save writes back to the same remote file.
-            loadedConfigPath = await SelectedConfigAsync();
-            await client!.DownloadFile(temp, loadedConfigPath, FtpLocalExists.Overwrite, FtpVerify.None);
+            // The resolved path is kept, once its text is in the editor, so the matching Save writes
+            // back to the same remote file.
+            var path = await SelectedConfigAsync();
+            await client!.DownloadFile(temp, path, FtpLocalExists.Overwrite, FtpVerify.None);
             ConfigEditor.Text = await File.ReadAllTextAsync(temp);
+            loadedConfigPath = path;
         }
         catch (Exception exception) { ToastService.Show(this, exception.Message, true); }
         finally { File.Delete(temp); }
@@ -372,18 +393,19 @@ public partial class ServerToolsWindow : Window
     private async void SaveConfig_Click(object sender, RoutedEventArgs e)
     {
         if (!Connected()) return;
-        // When nothing was loaded, Save resolves the target from the current combo selection.
-        loadedConfigPath ??= await SelectedConfigAsync();
-        await BackupService.CreateAsync(client!, loadedConfigPath);
         var temp = Path.GetTempFileName();
         try
         {
+            // When nothing was loaded, Save resolves the target from the current combo selection.
+            loadedConfigPath ??= await SelectedConfigAsync();
+            await BackupService.CreateAsync(client!, loadedConfigPath);
             // Writes UTF-8 without a byte order mark.
             await File.WriteAllTextAsync(temp, ConfigEditor.Text, new UTF8Encoding(false));
             await client!.UploadFile(temp, loadedConfigPath, FtpRemoteExists.Overwrite, true, FtpVerify.None);
             MessageBox.Show("Configurația a fost salvată cu backup.", "PelmeTo.Ro");
             RefreshBackups();
         }
+        catch (Exception exception) { ToastService.Show(this, exception.Message, true); }
         finally { File.Delete(temp); }
     }
 

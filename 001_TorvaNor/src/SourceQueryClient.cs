@@ -20,14 +20,14 @@ internal static class GoldSrcQueryClient
     public static async Task<(GoldSrcServerInfo Info, IReadOnlyList<GoldSrcPlayer> Players)> QueryAsync(
         string host, int port, CancellationToken token = default)
     {
-        using var udp = new UdpClient();
+        var ips = await Dns.GetHostAddressesAsync(host, token);
+        using var udp = new UdpClient(ips[0].AddressFamily);
         udp.Client.ReceiveTimeout = 4000;
         // ReceiveAsync ignores ReceiveTimeout, so the same time is given to it as a cancellation.
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeout.CancelAfter(udp.Client.ReceiveTimeout);
         token = timeout.Token;
 
-        var ips = await Dns.GetHostAddressesAsync(host, token);
         udp.Connect(new IPEndPoint(ips[0], port));
 
         var query = Header

@@ -17,7 +17,9 @@ internal static class WindowStateStore
 
             window.Width = Math.Max(window.MinWidth, state.Width);
             window.Height = Math.Max(window.MinHeight, state.Height);
-            if (state.Left >= SystemParameters.VirtualScreenLeft && state.Top >= SystemParameters.VirtualScreenTop)
+            if (state.Left >= SystemParameters.VirtualScreenLeft && state.Top >= SystemParameters.VirtualScreenTop
+                && state.Left < SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth
+                && state.Top < SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight)
             {
                 window.Left = state.Left;
                 window.Top = state.Top;

@@ -1,6 +1,6 @@
 /*
  * Plain stand-in for a Counter-Strike 1.6 game server (HLDS), which cannot be had here. It listens
- * on a UDP port of 127.0.0.1 and answers what the client's monitor and RCON console send: the
+ * on a UDP port of 127.0.0.1 (or of the --host address) and answers what the client's monitor and RCON console send: the
  * info query, the player challenge and list, and the RCON challenge and commands (status, kick,
  * changelevel; any other command is only acknowledged).
  *
@@ -12,6 +12,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 string Arg(string key, string fallback) => Array.IndexOf(args, key) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : fallback;
+var host = IPAddress.Parse(Arg("--host", "127.0.0.1"));
 var port = int.Parse(Arg("--port", "27015"));
 var hostname = Arg("--name", "HLDS stand-in");
 var map = Arg("--map", "de_dust2");
@@ -22,8 +23,8 @@ var started = DateTime.UtcNow;
 var challenge = Random.Shared.Next(100_000_000, int.MaxValue);
 byte[] header = [255, 255, 255, 255];
 
-using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
-Console.WriteLine($"hlds stand-in on 127.0.0.1:{port} • {hostname} • {map} • {players.Count} players");
+using var udp = new UdpClient(new IPEndPoint(host, port));
+Console.WriteLine($"hlds stand-in on {host}:{port} • {hostname} • {map} • {players.Count} players");
 while (true)
 {
     var request = await udp.ReceiveAsync();

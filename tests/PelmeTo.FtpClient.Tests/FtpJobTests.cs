@@ -55,6 +55,25 @@ public class FtpJobTests(FtpServer server)
     }
 
     [Fact]
+    public async Task BackupsKeepAnIndexTheyCannotRead()
+    {
+        server.Put("backup/users.ini", "\"STEAM_0:0:1\" \"\" \"abc\" \"ce\"");
+        using var client = await server.ConnectAsync();
+        var first = await BackupService.CreateAsync(client, "/backup/users.ini");
+        var index = Path.Combine(Path.GetDirectoryName(first!.DataPath)!, "index.json");
+
+        // Another instance is midway through rewriting the index.
+        var partial = File.ReadAllText(index)[..^1];
+        File.WriteAllText(index, partial);
+
+        Assert.Null(await BackupService.CreateAsync(client, "/backup/users.ini"));
+        Assert.False(BackupService.Delete(first));
+        Assert.Equal(partial, File.ReadAllText(index));
+        File.WriteAllText(index, partial + "]");
+        Assert.Contains(first, BackupService.List());
+    }
+
+    [Fact]
     public async Task BackupOfMissingFileIsNull()
     {
         using var client = await server.ConnectAsync();

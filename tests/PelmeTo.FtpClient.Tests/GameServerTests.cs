@@ -33,6 +33,16 @@ public class GameServerTests
     }
 
     [Fact]
+    public async Task BothClientsReachAnIpv6Host()
+    {
+        using var server = new GameServer(IPAddress.IPv6Loopback, "Alice");
+
+        var (info, _) = await GoldSrcQueryClient.QueryAsync("::1", server.Port);
+        Assert.Equal("PelmeTo Test", info.Name);
+        Assert.Contains("\"Alice\"", await RconClient.ExecuteAsync("::1", server.Port, "secret", "status"));
+    }
+
+    [Fact]
     public async Task RconWithWrongPasswordIsRefused()
     {
         using var server = new GameServer("Alice");

@@ -78,12 +78,14 @@ public sealed class GameServer : IDisposable
     private readonly Process process;
     public int Port { get; } = TestSetup.FreePort(SocketType.Dgram);
 
-    public GameServer(params string[] players)
+    public GameServer(params string[] players) : this(IPAddress.Loopback, players) { }
+
+    public GameServer(IPAddress host, params string[] players)
     {
         var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "hlds"))
         {
             RedirectStandardOutput = true,
-            ArgumentList = { "--port", Port.ToString(), "--name", "PelmeTo Test", "--map", "de_dust2", "--rcon", "secret" }
+            ArgumentList = { "--host", host.ToString(), "--port", Port.ToString(), "--name", "PelmeTo Test", "--map", "de_dust2", "--rcon", "secret" }
         };
         foreach (var player in players) { info.ArgumentList.Add("--player"); info.ArgumentList.Add(player); }
         process = Process.Start(info)!;
