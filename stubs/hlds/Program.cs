@@ -1,8 +1,8 @@
 /*
  * Plain stand-in for a Counter-Strike 1.6 game server (HLDS), which cannot be had here. It listens
- * on a UDP port of 127.0.0.1 (or of the --host address) and answers what the client's monitor and RCON console send: the
- * info query, the player challenge and list, and the RCON challenge and commands (status, kick,
- * changelevel; any other command is only acknowledged).
+ * on a UDP port of 127.0.0.1 (or of the --host address) and answers what the client's monitor and
+ * RCON console send: the info query, the player challenge and list, and the RCON challenge and
+ * commands (status, kick, changelevel; any other command is only acknowledged).
  *
  * dotnet run --project stubs/hlds -- --port 27015 --name "Test" --map de_dust2 --rcon secret --player Alice --player Bob
  */
