@@ -2,12 +2,6 @@
  * Defines the immutable rows shown for the plugin list and for the local-versus-remote file
  * comparison, each carrying display text alongside its paths or flags.
  */
-using System.IO.Compression;
-using System.Windows;
-using FluentFTP;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Editing;
-
 namespace TorvaNor;
 
 public sealed record PluginRow(string Name, bool Enabled, string State);
