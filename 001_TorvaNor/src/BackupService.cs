@@ -12,7 +12,7 @@ using FluentFTP;
 namespace TorvaNor;
 
 /// <summary>
-/// Локальные резервные копии удалённых файлов.
+/// Local backup copy of a remote file.
 /// </summary>
 internal sealed record BackupEntry(string Id, string RemotePath, string FileName, long Size, DateTime Created, string DataPath)
 {

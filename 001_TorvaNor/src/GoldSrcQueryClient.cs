@@ -37,8 +37,7 @@ internal static class GoldSrcQueryClient
         // The ping covers only this send and the info reply; a reply after 37 ms gives PingMs 37.
         var watch = System.Diagnostics.Stopwatch.StartNew();
         await SendAsync(udp, query);
-        var infoResult = await udp.ReceiveAsync(token);
-        var data = infoResult.Buffer;
+        var data = (await udp.ReceiveAsync(token)).Buffer;
         watch.Stop();
 
         var info = ParseInfo(data, watch.ElapsedMilliseconds);
@@ -49,15 +48,13 @@ internal static class GoldSrcQueryClient
         try
         {
             await SendAsync(udp, Header.Concat(new byte[] {0x55, 0xFF, 0xFF, 0xFF, 0xFF}).ToArray());
-            var challengeResult = await udp.ReceiveAsync(token);
-            var challenge = challengeResult.Buffer;
+            var challenge = (await udp.ReceiveAsync(token)).Buffer;
             // A valid challenge reply has type byte 0x41 and four challenge bytes at offsets 5 to
             // 8, hence the nine-byte minimum.
             if (challenge.Length >= 9 && challenge[4] == 0x41)
             {
                 await SendAsync(udp, Header.Concat(new byte[] {0x55}).Concat(challenge.Skip(5).Take(4)).ToArray());
-                var playersResult = await udp.ReceiveAsync(token);
-                players = ParsePlayers(playersResult.Buffer);
+                players = ParsePlayers((await udp.ReceiveAsync(token)).Buffer);
             }
         }
         catch

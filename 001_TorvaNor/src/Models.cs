@@ -216,10 +216,7 @@ internal static class ModernDialog
     /// </summary>
     public static SavePromptResult AskSave(Window? owner,string fileName)
     {
-        Button Make(string text,string color){
-            var button=new Button{Content=text,MinWidth=105,Padding=new Thickness(14,9,14,9),Margin=new Thickness(8,0,0,0),Foreground=Brushes.White,Background=new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)),BorderBrush=new SolidColorBrush(Color.FromRgb(55,65,71))};
-            return button;
-        }
+        Button Make(string text,string color)=>new Button{Content=text,MinWidth=105,Padding=new Thickness(14,9,14,9),Margin=new Thickness(8,0,0,0),Foreground=Brushes.White,Background=new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)),BorderBrush=new SolidColorBrush(Color.FromRgb(55,65,71))};
 
         // Starts as Cancel, so closing the window with its title-bar button counts as cancelling.
         var result=SavePromptResult.Cancel;
@@ -257,10 +254,7 @@ internal static class ModernDialog
         // False by default, so closing through the cancel button or the title bar reads as not
         // confirmed.
         var result=false;
-        Button MakeButton(string text,Brush background){
-            var button=new Button{Content=text,MinWidth=96,Padding=new Thickness(15,9,15,9),Margin=new Thickness(8,0,0,0),Background=background,Foreground=Brushes.White,BorderBrush=new SolidColorBrush(Color.FromRgb(55,65,71))};
-            return button;
-        }
+        Button MakeButton(string text,Brush background)=>new Button{Content=text,MinWidth=96,Padding=new Thickness(15,9,15,9),Margin=new Thickness(8,0,0,0),Background=background,Foreground=Brushes.White,BorderBrush=new SolidColorBrush(Color.FromRgb(55,65,71))};
 
         // Error dialogs use a different red for the side bar and the confirm button.
         var accent=new SolidColorBrush((Color)ColorConverter.ConvertFromString(error ? "#FF4D5A" : "#E31E2D"));

@@ -64,8 +64,8 @@ public static class ServerDetectionService
             if (!candidates.Contains(path, StringComparer.OrdinalIgnoreCase)) candidates.Add(path);
         }
         Add(current);
-        var x = current.TrimEnd('/');
-        while (x.Contains('/')) { x = x[..x.LastIndexOf('/')]; Add(x); }
+        var ancestor = current.TrimEnd('/');
+        while (ancestor.Contains('/')) { ancestor = ancestor[..ancestor.LastIndexOf('/')]; Add(ancestor); }
         Add("/");
         try
         {
@@ -94,9 +94,9 @@ public static class ServerDetectionService
             return await Task.Run(() =>
             {
                 var text = System.Text.Encoding.Latin1.GetString(bytes);
-                var range = markers.Select(x => text.IndexOf(x, StringComparison.OrdinalIgnoreCase)).Where(x => x >= 0).DefaultIfEmpty(-1).Min();
-                if (range < 0) return (false, (string?)null);
-                var start = Math.Max(0, range - 80);
+                var markerIndex = markers.Select(x => text.IndexOf(x, StringComparison.OrdinalIgnoreCase)).Where(x => x >= 0).DefaultIfEmpty(-1).Min();
+                if (markerIndex < 0) return (false, (string?)null);
+                var start = Math.Max(0, markerIndex - 80);
                 var length = Math.Min(320, text.Length - start);
                 var versions = VersionRegex.Matches(text[start..(start + length)]).Select(x => x.Groups[1].Value).ToList();
                 return (true, versions.FirstOrDefault());

@@ -36,7 +36,7 @@ public partial class ServerToolsWindow : Window
     /// May hold null when no saved profile was passed; SaveRcon_Click checks for that before using
     /// it.
     /// </summary>
-    private readonly string profileId;
+    private readonly string? profileId;
     /// <summary>
     /// Set while a monitor refresh is running so the timer, the tab change and the button cannot
     /// start overlapping refreshes across awaits.
@@ -65,7 +65,7 @@ public partial class ServerToolsWindow : Window
         string? savedProfileId = null, int rconPort = 27015, string rconPassword = "", int initialTab = 0)
     {
         InitializeComponent();
-        client = ftpClient; currentRemote = remotePath; localPath = localFolder; profileId = savedProfileId!;
+        client = ftpClient; currentRemote = remotePath; localPath = localFolder; profileId = savedProfileId;
         // Derives a first guess at the server root by cutting the remote path at the amxmodx
         // folder, e.g. "/home/cs/addons/amxmodx/configs" gives "/home/cs", and "/addons/amxmodx"
         // gives "" (the FTP root).

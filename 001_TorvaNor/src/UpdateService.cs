@@ -29,14 +29,13 @@ internal static class UpdateService
             return;
         }
 
-        string manifestUrl = DefaultManifestUrl;
         try
         {
             using HttpClient http = new() { Timeout = TimeSpan.FromSeconds(4) };
-            string json = await http.GetStringAsync(manifestUrl);
-            UpdateManifest? m = JsonSerializer.Deserialize<UpdateManifest>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            string json = await http.GetStringAsync(DefaultManifestUrl);
+            UpdateManifest? manifest = JsonSerializer.Deserialize<UpdateManifest>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             // A null manifest or an unparsable version such as "v2" ends the check silently.
-            if (m is null || !Version.TryParse(m.Version, out Version? latest))
+            if (manifest is null || !Version.TryParse(manifest.Version, out Version? latest))
             {
                 return;
             }
@@ -55,10 +54,10 @@ internal static class UpdateService
             }
 
             ModernDialog.Info(owner, $"Versiunea {latest} este disponibilă.\n\nClientul se va închide, iar AutoPatcher va instala automat actualizarea.", "Actualizare PelmeTo.Ro");
-            string argExe = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "PelmeTo.FtpClient.exe");
+            string clientPath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "PelmeTo.FtpClient.exe");
             // The patcher receives this process id, the executable path and the manifest URL as
             // quoted arguments.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(patcher, $"--pid {Environment.ProcessId} --target \"{argExe}\" --manifest \"{manifestUrl}\"")
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(patcher, $"--pid {Environment.ProcessId} --target \"{clientPath}\" --manifest \"{DefaultManifestUrl}\"")
             {
                 UseShellExecute = true,
                 WorkingDirectory = AppContext.BaseDirectory
